@@ -24,7 +24,7 @@ namespace RoR2
         }
     }
 
-    public enum Interactability { Disabled, ConditionsNotMet, Available }
+    public enum Interactability { Disabled, Available }
 
     public class PurchaseInteraction : MonoBehaviour
     {
