@@ -86,10 +86,8 @@ namespace MinimapPerPlayer
             if (piCachedBody == null) fiCachedBody = tLocalUser.GetField("cachedBody", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
             var harmony = new Harmony("eltalia.minimapperplayer");
-            // This is used as a postfix despite the variable name; the method is static and
-            // non-public, matching these binding flags.
-            var prefixMethodInfo = typeof(MinimapPerPlayerPlugin).GetMethod("CheckActivePostfix", BindingFlags.Static | BindingFlags.NonPublic);
-            var postfix = new HarmonyMethod(prefixMethodInfo);
+            // CheckActivePostfix is static and non-public, matching these binding flags.
+            var postfix = new HarmonyMethod(typeof(MinimapPerPlayerPlugin).GetMethod("CheckActivePostfix", BindingFlags.Static | BindingFlags.NonPublic));
 
             // Patch CheckActive pada TrackedObject<T> milik MiniMapLibrary, untuk
             // tiap jenis interaktor yang ikonnya punya pewarnaan "sudah terpakai".
