@@ -116,9 +116,9 @@ namespace MinimapPerPlayer
                 try
                 {
                     Type genericType = tTrackedObjectOpen.MakeGenericType(t);
-                    MethodInfo setter = genericType.GetMethod("CheckActive", BindingFlags.Public | BindingFlags.Instance);
-                    if (setter == null) continue;
-                    harmony.Patch(setter, postfix: postfix);
+                    MethodInfo checkActive = genericType.GetMethod("CheckActive", BindingFlags.Public | BindingFlags.Instance);
+                    if (checkActive == null) continue;
+                    harmony.Patch(checkActive, postfix: postfix);
                     patched++;
                 }
                 catch (Exception e) { Logger.LogWarning("Tidak bisa patch TrackedObject<" + kind + ">: " + e.Message); }
