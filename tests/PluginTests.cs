@@ -90,10 +90,7 @@ namespace MinimapPerPlayer.Tests
             finally
             {
                 LocalUserManager.localUsersList.Clear();
-                // The game and add-on assemblies are loaded before the plug-in, as the host loads them.
-            Assembly.Load("RoR2");
-            Assembly.Load("MiniMapLibrary");
-            LocalUserManager.localUsersList.Add(user);
+                LocalUserManager.localUsersList.Add(user);
             }
         }
 
